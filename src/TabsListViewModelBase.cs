@@ -1128,8 +1128,11 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
             tabState.Title,
             tabState.CommandLine ?? string.Empty,
             launchMode,
-            TabLoadPhase.Unknown,
-            tabState.LastProcessId);
+            tabState.LoadPhase,
+            tabState.LastProcessId,
+            // A dormant restored tab is parked without taking the selection, so its guest waits for an
+            // explicit activation; an immediate launch selects its tab regardless.
+            takeSelection: false);
     }
 
     Task IDockDestination.OpenWithCommandLineAsync(string commandLine, string? initialTitle, TabLoadPhase initialLoadPhase, TabPlacement placement)
