@@ -5,7 +5,6 @@ using QuareFen.DockHost.Example;
 using QuareFen.DockHost.Presentation;
 using QuareFen.DockHost.Presentation.Session;
 using QuareFen.DockHost.Stubs;
-using QuareFen.Docking.Shared;
 using QuareFen.Docking.Shared.Logic;
 
 string sessionFile = "tab-session.json";
@@ -43,7 +42,7 @@ new UiDispatcher().Run(async () =>
 
     var handler = new LaunchArgumentsHandler(
         manager,
-        launch => new TabLaunchPlan(launch[0], Path.GetFileName(launch[0]), TabLoadPhase.None),
+        launch => new TabLaunchPlan(launch[0], Path.GetFileName(launch[0])),
         logger);
     var burst = new ShellLaunchBurst(TimeProvider.System);
     foreach (string commandLine in commandLines)

@@ -38,6 +38,19 @@ public class TabbedWindowsManagerTests
     });
 
     [Fact]
+    public void AddNewTabLaunchesAGuestForItsContentKey() => Harness.Run(async h =>
+    {
+        var window = h.Manager.AddNewWindow();
+
+        await window.AddNewTabCommand.ExecuteAsync("notes");
+
+        var tab = Assert.Single(window.OpenedTabs);
+        Assert.Equal("notes", tab.ContentKey);
+        Assert.Same(h.GuestOf(tab), tab.DockableWindow);
+        await Harness.Until(() => tab.Title == "notes");
+    });
+
+    [Fact]
     public void BackgroundTabStaysDormantUntilSelected() => Harness.Run(async h =>
     {
         var (window, tabs) = await h.OpenWindow("a.txt");
