@@ -476,7 +476,7 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
 
         try
         {
-            await LaunchContentAsync(tab, registrationService, startingEvent, commandLine!);
+            await LaunchContentAsync(tab, registrationService, startingEvent, commandLine ?? string.Empty);
             return tab;
         }
         catch

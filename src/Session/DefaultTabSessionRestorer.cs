@@ -51,8 +51,8 @@ namespace QuareFen.DockHost.Presentation.Session
         /// <inheritdoc />
         public async Task<ITabSessionWindowRestorer> CreateWindowAsync(bool isFirst)
         {
-            // Every restored window activates the host when it is created.
-            TabsListViewModelBase window = windows.AddNewWindow(activateHost: true);
+            // A restored window activates the host when it is created, except in first-activation mode.
+            TabsListViewModelBase window = windows.AddNewWindow(activateHost: guestLaunchMode != GuestLaunchMode.OnFirstActivation);
 
             // The restore returns to the launcher only after every tab's guest session reaches ready, so each
             // window waits until its own host bind task has brought its embedded content host control up: the

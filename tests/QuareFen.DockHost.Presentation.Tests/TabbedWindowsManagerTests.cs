@@ -46,6 +46,7 @@ public class TabbedWindowsManagerTests
 
         var tab = Assert.Single(window.OpenedTabs);
         Assert.Equal("notes", tab.ContentKey);
+        Assert.Equal(string.Empty, h.GuestOf(tab).Request.CommandLine);
         Assert.Same(h.GuestOf(tab), tab.DockableWindow);
         await Harness.Until(() => tab.Title == "notes");
     });
@@ -143,6 +144,7 @@ public class TabbedWindowsManagerTests
         await Task.Delay(50);
 
         var window = h.Manager.OpenedWindows.Single();
+        Assert.False(window.ActivateHostOnCreate);
         Assert.All(window.OpenedTabs, tab => Assert.True(tab.IsGuestDormant));
         Assert.Empty(h.Guests.Guests);
 
