@@ -59,11 +59,12 @@ public class TabTests
         window.SelectedTab = tabs[0];
         h.GuestOf(tabs[2]).CloseDelay = TimeSpan.FromMilliseconds(300);
         TabsListViewModelBase.PromptGrace = TimeSpan.FromMilliseconds(50);
+        var selected = new List<TabContentViewModelBase?>();
+        window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(window.SelectedTab)) selected.Add(window.SelectedTab); };
         try
         {
-            var closing = window.TryCloseTab(tabs[2]);
-            await Harness.Until(() => window.SelectedTab == tabs[2]);
-            Assert.True(await closing);
+            Assert.True(await window.TryCloseTab(tabs[2]));
+            Assert.Equal([tabs[2], tabs[0]], selected);
         }
         finally
         {
