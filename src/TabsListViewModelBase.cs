@@ -36,8 +36,8 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
 
     /// <summary>The owner's gesture boundary: the current tab drag's end, or a
     /// completed one (see <see cref="WindowsListViewModelBase.WhenDockGestureEnds"/>).</summary>
-    System.Threading.Tasks.Task IAutomaticDialogWindow.WhenGestureEnds
-        => Owner?.WhenDockGestureEnds ?? System.Threading.Tasks.Task.CompletedTask;
+    Task IAutomaticDialogWindow.WhenGestureEnds
+        => Owner?.WhenDockGestureEnds ?? Task.CompletedTask;
 
     /// <summary>Hold the guest-window shows behind a raised host dialog.</summary>
     IDisposable IAutomaticDialogWindow.HoldGuestWindows()
@@ -254,7 +254,7 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
         guest.ContentKey = contentKey;
         guest.CommandLine = commandLine;
         if (!string.IsNullOrEmpty(initialTitle))
-            guest.SeedTitle(initialTitle!);
+            guest.SeedTitle(initialTitle);
         guest.IsGuestDormant = true;
 
         PinnedGuest = guest;
@@ -363,7 +363,7 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
         Logger.LogInfo($"[TabbedWindows] Pinned guest closes with its window (token={RegistrationTokenFor(guest)}).");
         // The close is not awaited, so close-all reports success without waiting for the guest to
         // finish closing.
-        TaskExtensions.Forget(detachedGuest.TryClose(), Logger);
+        detachedGuest.TryClose().Forget(Logger);
     }
 
     /// <summary>
@@ -446,7 +446,7 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
         tab.CommandLine = commandLine ?? string.Empty;
         tab.SetGuestProcessId(restoredProcessId);
         if (!string.IsNullOrEmpty(initialTitle))
-            tab.SeedTitle(initialTitle!);
+            tab.SeedTitle(initialTitle);
         tab.SeedLoadPhase(initialLoadPhase);
 
         var token = RegistrationTokenFor(tab);
@@ -960,13 +960,12 @@ public partial class TabsListViewModelBase : ObservableObject, ITabSessionWindow
     /// </summary>
     private async Task ActivateIfItStopsToAsk(TabContentViewModelBase tab, Task<bool> closing)
     {
-        var answered = closing;
         // The grace timer also keeps running when the close answers first. With a 1 s grace
         // period, a close that answers in 200 ms never changes the selection.
         var firstToAnswer = await Task.WhenAny(closing, Task.Delay(PromptGrace));
         // The check compares the task reference, since WhenAny returns the winning task itself. A
         // tab that left the window must not take this window's selection.
-        if (ReferenceEquals(answered, firstToAnswer) || !openedTabs.Contains(tab))
+        if (ReferenceEquals(closing, firstToAnswer) || !openedTabs.Contains(tab))
             return;
 
         SelectedTab = tab;
