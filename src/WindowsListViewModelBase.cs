@@ -9,7 +9,7 @@ using System.Collections.Specialized;
 namespace QuareFen.DockHost.Presentation
 {
     /// <summary>
-    /// Base class for manager view model that manage widows, contain the windows list and provide all necessary management
+    /// Base class for manager view model that manage windows, contain the windows list and provide all necessary management
     /// functionalities.
     /// </summary>
     public class WindowsListViewModelBase : ObservableObject, ITabSessionChangeSource, ITabSessionWindowSource
@@ -495,7 +495,7 @@ namespace QuareFen.DockHost.Presentation
             ArgumentNullException.ThrowIfNull(tab);
 
             // The new window activates the host. The tab lands at index 0 of the empty window.
-            TabsListViewModelBase? newVM = AddNewWindow(true);
+            TabsListViewModelBase newVM = AddNewWindow(true);
             MoveTab(tab, newVM, 0);
 
             // The window is positioned after the move. A window with no host yet is not moved.
